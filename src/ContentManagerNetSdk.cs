@@ -520,12 +520,13 @@ namespace ELDETIA
         private static ConnectResponse ConnectEx(CmDatabase database, out ContentManagerNetSdk netSdkConnection)
         {
             netSdkConnection = null;
+            Database db = null;
 
             try
             {
                 // Unlike the OLE CM API we don't need to add user/password to the connection string
                 // The SDK will automatically integrate with so that no username/password is needed.
-                var db = new Database()
+                db = new Database()
                 {
                     Id = database.Id,
                     WorkgroupServerName = database.Server,
@@ -539,6 +540,7 @@ namespace ELDETIA
                     var msg = db.ErrorMessage;
                     if (string.IsNullOrEmpty(msg)) msg = "No error message supplied by Content Manager";
 
+                    db.Dispose();
                     return new ConnectResponse(false, msg, null);
                 }
 
@@ -548,6 +550,7 @@ namespace ELDETIA
             }
             catch (System.Exception e)
             {
+                db?.Dispose();
                 return new ConnectResponse(false, e.Message, e);
             }
         }
