@@ -97,9 +97,7 @@ namespace ELDETIA
                 var recordList = new List<ICmRecord>();
                 foreach (Record record in search)
                 {
-                    var cmRecord = this.MakeCmRecord(record);
-
-                    recordList.Add(cmRecord);
+                    recordList.Add(this.MakeCmRecord(record));
                 }
 
                 return recordList;
@@ -118,8 +116,7 @@ namespace ELDETIA
                 var cmRecordTypeLst = new List<CmRecordType>();
                 foreach (RecordType recordType in search)
                 {
-                    var cmRecordType = this.MakeCmRecordType(recordType);
-                    cmRecordTypeLst.Add(cmRecordType);
+                    cmRecordTypeLst.Add(this.MakeCmRecordType(recordType));
                 }
 
                 Log.Verbose($"ContentManagerNetSdk - Found {cmRecordTypeLst.Count} record types");
@@ -319,16 +316,14 @@ namespace ELDETIA
             if (uploadParams.Uri != 0) return new Record(this._db, uploadParams.Uri);
 
             var rt = new RecordType(this._db, uploadParams.RecordTypeUri);
-            var r = new Record(this._db, rt);
-
-            return r;
+            return new Record(this._db, rt);
         }
 
         private CmNetSdkRecord CastToNetSdkRecord(ICmRecord record)
         {
             var netSdkRecord = record as CmNetSdkRecord;
             // A null record also fails this check and raises ArgumentException.
-            if (!(record is CmNetSdkRecord))
+            if (netSdkRecord == null)
             {
                 Log.Error("Record isn't an Content Manager .NET SDK record");
                 throw new ArgumentException("Record isn't an Content Manager .NET SDK record", nameof(record));
@@ -412,13 +407,11 @@ namespace ELDETIA
 
         private CmRelationship MakeCmRelationship(RecordRelationship recordRelationship)
         {
-            var cmRelationship = new CmRelationship()
+            return new CmRelationship()
             {
                 RelatedRecordUri = recordRelationship.RelatedRecord.Uri,
                 RelationType = recordRelationship.RelationType.ToString(),
             };
-
-            return cmRelationship;
         }
 
         #endregion
