@@ -586,7 +586,7 @@ namespace ELDETIA
         {
             // Looks in local machine settings before per-user settings, and in the Micro Focus key
             // before the Hewlett-Packard key; the first non-empty install directory wins.
-            var rks = new [] {Registry.LocalMachine, Registry.CurrentUser};
+            var hives = new [] {Registry.LocalMachine, Registry.CurrentUser};
 
             var subKeyPaths = new[]
             {
@@ -595,7 +595,7 @@ namespace ELDETIA
             };
             var settingName = "INSTALLDIR";
 
-            foreach (var hive in rks)
+            foreach (var hive in hives)
             {
                 foreach (var subKeyPath in subKeyPaths)
                 {
